@@ -151,6 +151,7 @@ public class CynotecTests : IDisposable
     [Fact]
     public void JarThatCannotStartIsReported()
     {
+        // Written anew rather than copied, so the jar is there without its run bit.
         File.WriteAllBytes(jar, File.ReadAllBytes(Path.Combine(Built, "cynotec.jar")));
         string output = Run(null, "plan.con");
         Assert.Contains("Die Cynotec.exe muss im Ausführungsverzeichnis der Cynotec.jar liegen!", output);
