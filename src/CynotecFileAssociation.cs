@@ -10,20 +10,20 @@ class CynotecFileAssociation
     static void Main(string[] args)
     {
         String thisExeDir;
-        System.IO.FileInfo newFile;
+        System.IO.FileInfo jarFile;
         Microsoft.Win32.RegistryKey keyC;
         Microsoft.Win32.RegistryKey keyCl;
         String parameter = "";
         String argline = "";
 
         thisExeDir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-        newFile = new System.IO.FileInfo(System.IO.Path.Combine(thisExeDir, "cynotec.jar"));
+        jarFile = new System.IO.FileInfo(System.IO.Path.Combine(thisExeDir, "cynotec.jar"));
 
         try
         {
             // Registration and launch happen only when cynotec.jar sits in the same directory as
             // this executable; otherwise the user is told so and the window waits for Enter.
-            if (newFile.Exists)
+            if (jarFile.Exists)
             {
                 try
                 {
@@ -184,7 +184,7 @@ class CynotecFileAssociation
             else
             {
                 Console.WriteLine("Verzeichnis:");
-                Console.WriteLine(newFile.FullName);
+                Console.WriteLine(jarFile.FullName);
                 Console.WriteLine("Die Cynotec.exe muss im Ausführungsverzeichnis der Cynotec.jar liegen!");
                 Console.WriteLine("Drücken Sie die Eingabetaste um das Fenster zu schliessen");
                 Console.ReadLine();
