@@ -115,7 +115,7 @@ class CynotecFileAssociation
                         // as one argument.
                         keyC.SetValue(
                            null,
-                           "\"" + System.IO.Path.Combine(thisExeDir, "Cynotec.exe").ToString() + "\" \"%1\"");
+                           "\"" + System.IO.Path.Combine(thisExeDir, "Cynotec.exe") + "\" \"%1\"");
                     }
                     else
                     {
@@ -142,7 +142,7 @@ class CynotecFileAssociation
 
                         keyC.SetValue(
                             null,
-                            "\"" + System.IO.Path.Combine(thisExeDir, "Cynotec.exe").ToString() + "\" \"%1\"");
+                            "\"" + System.IO.Path.Combine(thisExeDir, "Cynotec.exe") + "\" \"%1\"");
                     }
                 }
                 catch (Exception e)
